@@ -3,6 +3,8 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace VelraNex.Sdk.Sessions
 {
@@ -46,5 +48,18 @@ namespace VelraNex.Sdk.Sessions
         /// null.
         /// </summary>
         public string GetText() => Content ?? Token ?? string.Empty;
+    }
+
+    public class SessionsClient
+    {
+        private readonly HttpClient _http;
+        internal SessionsClient(HttpClient http) => _http = http;
+
+        public async Task<SessionInfo> CreateAsync(CreateSessionRequest request, CancellationToken cancellationToken = default)
+        {
+            var res = await _http.PostAsJsonAsync("/api/sdk/v1/sessions", request, cancellationToken: cancellationToken);
+            res.EnsureSuccessStatusCode();
+            return (await res.Content.ReadFromJsonAsync<SessionInfo>(cancellationToken: cancellationToken))!;
+        }
     }
 }

@@ -1,0 +1,65 @@
+using System;
+using System.Net.Http;
+using System.Text.Json;
+using Xunit;
+
+namespace VelraNex.Sdk.Tests
+{
+    public class ClientTests
+    {
+        [Fact]
+        public void ApiKeyComesFromOptionsThenEnvironment()
+        {
+            var quatetorKey = Environment.GetEnvironmentVariable("QUATETOR_API_KEY");
+            var velraNexKey = Environment.GetEnvironmentVariable("VELRANEX_API_KEY");
+            try
+            {
+                Environment.SetEnvironmentVariable("QUATETOR_API_KEY", "q-key");
+                Environment.SetEnvironmentVariable("VELRANEX_API_KEY", "v-key");
+                Assert.Equal("o-key", KeyOf(new VelraNexOptions { ApiKey = "o-key" }));
+                Assert.Equal("q-key", KeyOf(new VelraNexOptions()));
+                Assert.Throws<ArgumentException>(() => KeyOf(new VelraNexOptions { ApiKey = " " }));
+
+                Environment.SetEnvironmentVariable("QUATETOR_API_KEY", null);
+                Assert.Equal("v-key", KeyOf(new VelraNexOptions()));
+
+                Environment.SetEnvironmentVariable("VELRANEX_API_KEY", null);
+                Assert.Throws<ArgumentException>(() => KeyOf(new VelraNexOptions()));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("QUATETOR_API_KEY", quatetorKey);
+                Environment.SetEnvironmentVariable("VELRANEX_API_KEY", velraNexKey);
+            }
+        }
+
+        private static string? KeyOf(VelraNexOptions options)
+        {
+            var http = new HttpClient();
+            using var client = new VelraNexClient(options, http);
+            return http.DefaultRequestHeaders.Authorization?.Parameter;
+        }
+
+        [Fact]
+        public void BuilderWritesEachNodeKindAndEdge()
+        {
+            using var client = new VelraNexClient(new VelraNexOptions { ApiKey = "k" });
+            var graph = client.Workflows.CreateBuilder("flow")
+                .AddAgentNode("a", "agent-1", isStart: true)
+                .AddToolNode("t", "search")
+                .AddActionNode("x")
+                .AddHumanApprovalNode("h", 60)
+                .Connect("a", "t")
+                .Build();
+
+            Assert.Equal("""
+                {"id":null,"name":"flow","nodes":[
+                {"id":"a","type":"AGENT","data":{"id":"agent-1","name":"a","isStart":true}},
+                {"id":"t","type":"ACTION","data":{"name":"t","actionType":"tool","toolName":"search"}},
+                {"id":"x","type":"ACTION","data":{"name":"x"}},
+                {"id":"h","type":"LOGIC","data":{"name":"h","logicType":"human","timeoutSec":60}}],
+                "edges":[{"id":"edge_a_t","from":"a","to":"t"}]}
+                """.Replace("\n", ""), JsonSerializer.Serialize(graph));
+        }
+    }
+}

@@ -45,6 +45,7 @@ namespace VelraNex.Sdk.Workflows
                 ["name"] = nodeId,
                 ["isStart"] = isStart
             };
+            if (options != null) agentData["options"] = options;
 
             _nodes.Add(new { id = nodeId, type = "AGENT", data = agentData });
             return this;
@@ -58,6 +59,7 @@ namespace VelraNex.Sdk.Workflows
                 ["actionType"] = "tool",
                 ["toolName"] = toolName
             };
+            if (config != null) toolData["config"] = config;
 
             // Tool nodes are sent as ACTION nodes marked with actionType "tool". The node id
             // doubles as the display name.

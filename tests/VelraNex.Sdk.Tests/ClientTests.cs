@@ -45,8 +45,10 @@ namespace VelraNex.Sdk.Tests
         {
             using var client = new VelraNexClient(new VelraNexOptions { ApiKey = "k" });
             var graph = client.Workflows.CreateBuilder("flow")
-                .AddAgentNode("a", "agent-1", isStart: true)
-                .AddToolNode("t", "search")
+                .AddAgentNode("a", "agent-1", isStart: true, options: new { temperature = 0.5 })
+                .AddAgentNode("b", "agent-2")
+                .AddToolNode("t", "search", new { limit = 3 })
+                .AddToolNode("u", "fetch")
                 .AddActionNode("x")
                 .AddHumanApprovalNode("h", 60)
                 .Connect("a", "t")
@@ -54,8 +56,10 @@ namespace VelraNex.Sdk.Tests
 
             Assert.Equal("""
                 {"id":null,"name":"flow","nodes":[
-                {"id":"a","type":"AGENT","data":{"id":"agent-1","name":"a","isStart":true}},
-                {"id":"t","type":"ACTION","data":{"name":"t","actionType":"tool","toolName":"search"}},
+                {"id":"a","type":"AGENT","data":{"id":"agent-1","name":"a","isStart":true,"options":{"temperature":0.5}}},
+                {"id":"b","type":"AGENT","data":{"id":"agent-2","name":"b","isStart":false}},
+                {"id":"t","type":"ACTION","data":{"name":"t","actionType":"tool","toolName":"search","config":{"limit":3}}},
+                {"id":"u","type":"ACTION","data":{"name":"u","actionType":"tool","toolName":"fetch"}},
                 {"id":"x","type":"ACTION","data":{"name":"x"}},
                 {"id":"h","type":"LOGIC","data":{"name":"h","logicType":"human","timeoutSec":60}}],
                 "edges":[{"id":"edge_a_t","from":"a","to":"t"}]}

@@ -45,8 +45,8 @@ namespace VelraNex.Sdk.Tests
         {
             using var client = Client(projectId: "p1");
             var graph = client.Workflows.CreateBuilder("flow")
-                .AddAgentNode("a", "agent-1", isStart: true)
-                .AddToolNode("t", "search")
+                .AddAgentNode("a", "agent-1", isStart: true, options: new { temperature = 0.5 })
+                .AddToolNode("t", "search", new { limit = 3 })
                 .Connect("a", "t")
                 .Build();
 
@@ -54,7 +54,10 @@ namespace VelraNex.Sdk.Tests
             Assert.NotNull(saved.Id);
             var fetched = await client.Workflows.GetAsync(saved.Id!);
             Assert.Equal("flow", fetched!.Name);
-            Assert.Equal(JsonSerializer.Serialize(graph.Nodes), JsonSerializer.Serialize(fetched.Nodes));
+            var nodes = JsonSerializer.Serialize(fetched.Nodes);
+            Assert.Equal(JsonSerializer.Serialize(graph.Nodes), nodes);
+            Assert.Contains("\"options\":{\"temperature\":0.5}", nodes);
+            Assert.Contains("\"config\":{\"limit\":3}", nodes);
             Assert.Equal(JsonSerializer.Serialize(graph.Edges), JsonSerializer.Serialize(fetched.Edges));
 
             var unknown = await Assert.ThrowsAsync<HttpRequestException>(() => client.Workflows.GetAsync("unknown"));

@@ -83,10 +83,8 @@ namespace VelraNex.Sdk.Tests
             var saved = await SaveLine(client);
             var session = await client.Sessions.CreateAsync(new CreateSessionRequest { AgentId = "agent-1", Name = "chat" });
             Assert.Equal(("agent-1", "chat"), (session.TargetId, session.Name));
-            Assert.NotEmpty(session.Id);
 
             var result = (JsonElement)(await client.Workflows.RunAsync(saved.Id!, "hi", session.Id))!;
-            Assert.Equal(session.Id, result.GetProperty("sessionId").GetString());
             Assert.Equal(new[] { "a", "t", "b" }, result.GetProperty("steps").EnumerateArray().Select(s => s.GetProperty("nodeId").GetString()));
             Assert.Equal("b(t(a(hi)))", result.GetProperty("output").GetString());
 

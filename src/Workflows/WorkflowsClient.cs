@@ -155,7 +155,7 @@ namespace VelraNex.Sdk.Workflows
         public async IAsyncEnumerable<JsonDocument> StreamRunAsync(string workflowId, object inputPayload, string? sessionId = null, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             var body = new { input = inputPayload, sessionId, stream = true };
-            var req = new HttpRequestMessage(HttpMethod.Post, $"/api/sdk/v1/workflows/{workflowId}/run")
+            using var req = new HttpRequestMessage(HttpMethod.Post, $"/api/sdk/v1/workflows/{workflowId}/run")
             {
                 Content = JsonContent.Create(body)
             };
@@ -163,7 +163,7 @@ namespace VelraNex.Sdk.Workflows
 
             // ResponseHeadersRead lets events be read as they arrive instead of after the whole
             // body is buffered.
-            var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            using var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             res.EnsureSuccessStatusCode();
 
             using var stream = await res.Content.ReadAsStreamAsync();

@@ -1,6 +1,10 @@
 using System;
+using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VelraNex.Sdk.Tests
@@ -64,6 +68,29 @@ namespace VelraNex.Sdk.Tests
                 {"id":"h","type":"LOGIC","data":{"name":"h","logicType":"human","timeoutSec":60}}],
                 "edges":[{"id":"edge_a_t","from":"a","to":"t"}]}
                 """.Replace("\n", ""), JsonSerializer.Serialize(graph));
+        }
+
+        [Fact]
+        public async Task FailedStreamedRunReleasesItsResponse()
+        {
+            var body = new MemoryStream(new byte[] { 1 });
+            var http = new HttpClient(new Answer(body)) { BaseAddress = new Uri("http://localhost") };
+            using var client = new VelraNexClient(new VelraNexOptions { ApiKey = "k" }, http);
+            await Assert.ThrowsAsync<HttpRequestException>(async () =>
+            {
+                await foreach (var doc in client.Workflows.StreamRunAsync("w", "hi")) { }
+            });
+            Assert.False(body.CanRead);
+        }
+
+        // Answers every request with a server error that has a body.
+        private class Answer : HttpMessageHandler
+        {
+            private readonly Stream _body;
+            public Answer(Stream body) => _body = body;
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                Task.FromResult(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StreamContent(_body) });
         }
     }
 }

@@ -79,8 +79,7 @@ namespace VelraNex.Sdk.Workflows
 
         public WorkflowBuilder AddHumanApprovalNode(string nodeId, int timeoutSec = 300)
         {
-            var givenData = new { name = nodeId, logicType = "human", timeoutSec = timeoutSec };
-            _nodes.Add(new { id = nodeId, type = "LOGIC", data = givenData });
+            _nodes.Add(new { id = nodeId, type = "LOGIC", data = new { name = nodeId, logicType = "human", timeoutSec } });
             return this;
         }
 
